@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace K02pmcSample
+{
+	public partial class App : Application
+	{
+	}
+}
