@@ -265,9 +265,10 @@ namespace K02pmcSample
 			PulseCount_Read = 0;
 			OutputPulse = 1;
 
-			// DataContext is set after the defaults so the bindings read the values above; the
-			// named root is used because the control itself is the binding source.
-			this.ucK02pmcCh.DataContext = this;
+			// DataContext is set after the defaults so the bindings read the values above. It is
+			// set on the content, not the root, so that the parent's DevId binding on this control
+			// still resolves against the parent.
+			((FrameworkElement)this.Content).DataContext = this;
 		}
 		#endregion
 
