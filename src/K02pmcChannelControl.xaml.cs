@@ -200,7 +200,7 @@ namespace K02pmcSample
 			remove { this.RemoveHandler(DriverErrorRaisedEvent, value); }
 		}
 		public delegate void DriverErrorRaisedEventHandler(object sender, DriverErrorRaisedEventArgs e);
-		private static readonly RoutedEvent DriverErrorRaisedEvent =
+		public static readonly RoutedEvent DriverErrorRaisedEvent =
 			EventManager.RegisterRoutedEvent(
 				"DriverErrorRaised", RoutingStrategy.Bubble,
 				typeof(DriverErrorRaisedEventHandler), typeof(K02pmcChannelControl));

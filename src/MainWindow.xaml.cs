@@ -15,6 +15,7 @@ namespace K02pmcSample
 		public MainWindow()
 		{
 			InitializeComponent();
+			AddHandler(K02pmcChannelControl.DriverErrorRaisedEvent, new K02pmcChannelControl.DriverErrorRaisedEventHandler(DriverErrorHandler));
 			// Queued at Loaded priority so the search and its dialogs run after the window is
 			// built, not inside the constructor.
 			this.Dispatcher.BeginInvoke((Action)(() =>
