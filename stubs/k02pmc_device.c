@@ -13,9 +13,10 @@ struct channel {
 	short limitmode;
 	int busy;
 	int counter;
-	signed char pout, encoder_sel, slowdown_sel, sync, holdoff;
-	unsigned encoder, slowdown;
+	signed char setting[5];	/* the settings with no read-back, indexed as below */
+	unsigned data[5];
 };
+enum { POUT, ENCODER, SLOWDOWN, SYNC, HOLDOFF };
 static struct unit {
 	int open;
 	signed char sync;
@@ -64,6 +65,20 @@ static short channel(short id, signed char ch, struct channel **c)
 	if (!in(ch, 1, 2))
 		return BAD_PARAM;
 	*c = &units[id].ch[ch - 1];
+	return OK;
+}
+
+/* Stores a setting that has no read-back, after checking its select or on/off value. */
+static short store(short id, signed char ch, int which, signed char value, long max, unsigned dat)
+{
+	struct channel *c;
+	short err = channel(id, ch, &c);
+	if (err)
+		return err;
+	if (!in(value, 0, max))
+		return BAD_PARAM;
+	c->setting[which] = value;
+	c->data[which] = dat;
 	return OK;
 }
 
@@ -130,40 +145,17 @@ short TUSBK02PMC_Get_PmcStatus(short id, signed char ch, short *strtSpeed, short
 
 short TUSBK02PMC_Sel_Pout(short id, signed char ch, signed char sel)
 {
-	struct channel *c;
-	short err = channel(id, ch, &c);
-	if (err)
-		return err;
-	if (!in(sel, 0, 2))
-		return BAD_PARAM;
-	c->pout = sel;
-	return OK;
+	return store(id, ch, POUT, sel, 2, 0);
 }
 
 short TUSBK02PMC_Sel_Encoder(short id, signed char ch, signed char sel, unsigned dat)
 {
-	struct channel *c;
-	short err = channel(id, ch, &c);
-	if (err)
-		return err;
-	if (!in(sel, 0, 1))
-		return BAD_PARAM;
-	c->encoder_sel = sel;
-	c->encoder = dat;
-	return OK;
+	return store(id, ch, ENCODER, sel, 1, dat);
 }
 
 short TUSBK02PMC_Set_Slowdown(short id, signed char ch, signed char sel, unsigned dat)
 {
-	struct channel *c;
-	short err = channel(id, ch, &c);
-	if (err)
-		return err;
-	if (!in(sel, 0, 1))
-		return BAD_PARAM;
-	c->slowdown_sel = sel;
-	c->slowdown = dat;
-	return OK;
+	return store(id, ch, SLOWDOWN, sel, 1, dat);
 }
 
 short TUSBK02PMC_Set_Limitmode(short id, signed char ch, short dat)
@@ -227,26 +219,12 @@ short TUSBK02PMC_Stop_Control(short id, signed char ch, signed char mode)
 
 short TUSBK02PMC_Set_Sync(short id, signed char ch, signed char onoff)
 {
-	struct channel *c;
-	short err = channel(id, ch, &c);
-	if (err)
-		return err;
-	if (!in(onoff, 0, 1))
-		return BAD_PARAM;
-	c->sync = onoff;
-	return OK;
+	return store(id, ch, SYNC, onoff, 1, 0);
 }
 
 short TUSBK02PMC_Hold_Off(short id, signed char ch, signed char onoff)
 {
-	struct channel *c;
-	short err = channel(id, ch, &c);
-	if (err)
-		return err;
-	if (!in(onoff, 0, 1))
-		return BAD_PARAM;
-	c->holdoff = onoff;
-	return OK;
+	return store(id, ch, HOLDOFF, onoff, 1, 0);
 }
 
 short TUSBK02PMC_Set_AddrCounter(short id, signed char ch, int dat)
