@@ -313,12 +313,12 @@ namespace K02pmcSample
 		private void btnGetPmcStatus_Clicked(object sender, RoutedEventArgs e)
 		{
 			CheckProcess(() => {
-				short InitialSpeed, ConstSpeed, AccRate, FreqRange;
-				K02PMCDriver.Get_PmcStatus(DevId, Ch, out InitialSpeed, out ConstSpeed, out AccRate, out FreqRange);
-				InitialSpeed_Read = InitialSpeed;
-				ConstSpeed_Read = ConstSpeed;
-				AccRate_Read = AccRate;
-				FreqRange_Read = FreqRange;
+				short initialSpeed, constSpeed, accRate, freqRange;
+				K02PMCDriver.Get_PmcStatus(DevId, Ch, out initialSpeed, out constSpeed, out accRate, out freqRange);
+				InitialSpeed_Read = initialSpeed;
+				ConstSpeed_Read = constSpeed;
+				AccRate_Read = accRate;
+				FreqRange_Read = freqRange;
 			});
 		}
 
@@ -382,20 +382,20 @@ namespace K02pmcSample
 
 				// Each selector contributes one bit, B0 as 1 up to B9 as 512; for example B0 and
 				// B3 set give 1 + 8 = 9.
-				short _limitmodeValue =
+				short limitmodeValue =
 					(short)(cbLimitSwitchB0.SelectedIndex == 0 ? 0 : 1);
 
-				_limitmodeValue += (short)(cbLimitSwitchB1.SelectedIndex != 0 ? 2 : 0);
-				_limitmodeValue += (short)(cbLimitSwitchB2.SelectedIndex != 0 ? 4 : 0);
-				_limitmodeValue += (short)(cbLimitSwitchB3.SelectedIndex != 0 ? 8 : 0);
-				_limitmodeValue += (short)(cbLimitSwitchB4.SelectedIndex != 0 ? 16 : 0);
-				_limitmodeValue += (short)(cbLimitSwitchB5.SelectedIndex != 0 ? 32 : 0);
-				_limitmodeValue += (short)(cbLimitSwitchB6.SelectedIndex != 0 ? 64 : 0);
-				_limitmodeValue += (short)(cbLimitSwitchB7.SelectedIndex != 0 ? 128 : 0);
-				_limitmodeValue += (short)(cbLimitSwitchB8.SelectedIndex != 0 ? 256 : 0);
-				_limitmodeValue += (short)(cbLimitSwitchB9.SelectedIndex != 0 ? 512 : 0);
+				limitmodeValue += (short)(cbLimitSwitchB1.SelectedIndex != 0 ? 2 : 0);
+				limitmodeValue += (short)(cbLimitSwitchB2.SelectedIndex != 0 ? 4 : 0);
+				limitmodeValue += (short)(cbLimitSwitchB3.SelectedIndex != 0 ? 8 : 0);
+				limitmodeValue += (short)(cbLimitSwitchB4.SelectedIndex != 0 ? 16 : 0);
+				limitmodeValue += (short)(cbLimitSwitchB5.SelectedIndex != 0 ? 32 : 0);
+				limitmodeValue += (short)(cbLimitSwitchB6.SelectedIndex != 0 ? 64 : 0);
+				limitmodeValue += (short)(cbLimitSwitchB7.SelectedIndex != 0 ? 128 : 0);
+				limitmodeValue += (short)(cbLimitSwitchB8.SelectedIndex != 0 ? 256 : 0);
+				limitmodeValue += (short)(cbLimitSwitchB9.SelectedIndex != 0 ? 512 : 0);
 
-				K02PMCDriver.Set_Limitmode(DevId, Ch, _limitmodeValue);
+				K02PMCDriver.Set_Limitmode(DevId, Ch, limitmodeValue);
 
 			});
 		}
