@@ -35,7 +35,7 @@ namespace K02pmcSample
 				// The sixteen slots match the controls pmcDev0 to pmcDev15 and ids 0 to 15. A
 				// missing name leaves null here, and the Close call below then throws.
 				k02pmcDeviceControls = new K02pmcDeviceControl[16];
-				for ( int i = 0; i < 16; ++i )
+				for ( int i = 0; i < k02pmcDeviceControls.Length; ++i )
 				{
 					k02pmcDeviceControls[i] = this.FindName(string.Format("pmcDev{0}",i)) as K02pmcDeviceControl;
 					// Closing first lets a repeated search reopen units this window already holds.
@@ -66,7 +66,7 @@ namespace K02pmcSample
 			{
 				if ( k02pmcDeviceControls != null)
 				{
-					for ( int i = 0; i < 16; ++i )
+					for ( int i = 0; i < k02pmcDeviceControls.Length; ++i )
 						if ( k02pmcDeviceControls[i] != null && k02pmcDeviceControls[i].IsEnabled )
 						{
 							k02pmcDeviceControls[i].Close();
@@ -108,7 +108,7 @@ namespace K02pmcSample
 				return;
 			try
 			{
-				K02PMCDriver.Set_Unit((short)0, srcCb.IsChecked.Value ? (sbyte)1 : (sbyte)0 );
+				K02PMCDriver.Set_Unit(0, srcCb.IsChecked.Value ? (sbyte)1 : (sbyte)0 );
 			}
 			catch ( Exception ex )
 			{
