@@ -3,7 +3,7 @@ using System.Windows;
 namespace K02pmcSample
 {
 	/// <summary>
-	/// がありイベントの引数を管理します。
+	/// DriverErrorRaisedイベントの引数を管理します。
 	/// </summary>
 	public class DriverErrorRaisedEventArgs : RoutedEventArgs
 	{
